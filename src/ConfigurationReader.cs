@@ -6,7 +6,6 @@ using OpcLabs.EasyOpc.UA.PubSub;
 using OpcLabs.EasyOpc.UA.Sdk.Extensions;
 using OpcLabs.EasyOpc.UA.Sdk.PubSub.Configuration;
 using Opc.Ua;
-using OpcLabs.BaseLib.Types;
 
 namespace UADemoPublisher;
 

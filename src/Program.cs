@@ -10,7 +10,6 @@ using OpcLabs.CommandLine;
 using OpcLabs.CommandLine.Commands;
 using OpcLabs.EasyOpc.UA.PubSub.Engine;
 using OpcLabs.EasyOpc.UA.Sdk.PubSub.Configuration;
-using OpcLabs.EasyOpc.UA.Implementation.NetSdk.PubSub;
 using OpcLabs.EasyOpc.UA.PubSub;
 using System;
 using UADemoPublisher.OperationModel;
