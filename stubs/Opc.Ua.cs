@@ -54,11 +54,8 @@ public readonly record struct StatusCode(uint Code)
 
 public sealed record Uuid(Guid Guid);
 
-/// <summary>A numeric node id in namespace 0.</summary>
-public sealed record NodeId(uint Identifier)
-{
-    public override string ToString() => $"i={Identifier}";
-}
+/// <summary>A numeric node id in namespace 0, i=Identifier.</summary>
+public sealed record NodeId(uint Identifier);
 
 public sealed record Variant(object Value);
 
