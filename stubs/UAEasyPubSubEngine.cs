@@ -29,20 +29,21 @@ public class UAEasyPubSubEngine
     /// <summary>Starts a thread for each writer group of each connection, that publishes at the group's publishing interval.</summary>
     public void ExternalConnect()
     {
-        var disconnect = _disconnect = new CancellationTokenSource();
+        _disconnect = new CancellationTokenSource();
+        var disconnected = _disconnect.Token.WaitHandle;
         foreach (var connectionData in PubSubConfiguration.Data.Connections)
         {
             var connection = new PubSubConnection(connectionData);
+            var publisherId = connectionData.PublisherId.Value;
             foreach (var writerGroupData in connectionData.WriterGroups)
             {
                 var writerGroup = new WriterGroup(writerGroupData);
                 var dataSetWriters = writerGroupData.DataSetWriters.Select(data => new DataSetWriter(data)).ToList();
-                var publisherId = connectionData.PublisherId.Value;
                 Report(FormattableString.Invariant(
                     $"Connected {connectionData.Name}: publisher id {publisherId} ({publisherId.GetType().Name}), {(connectionData.Address.Body as NetworkAddressUrlDataType)?.Url}, {connectionData.TransportProfileUri}; group {writerGroupData.Name} ({writerGroupData.WriterGroupId}), header layout {writerGroupData.HeaderLayoutUri ?? "none"}, security {writerGroupData.SecurityMode}, every {writerGroupData.PublishingInterval} ms."));
                 var thread = new Thread(() =>
                 {
-                    while (!disconnect.Token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(writerGroupData.PublishingInterval)))
+                    while (!disconnected.WaitOne(TimeSpan.FromMilliseconds(writerGroupData.PublishingInterval)))
                         dataSetWriters.ForEach(dataSetWriter => PublishDataSet(connection, writerGroup, dataSetWriter));
                 }) { IsBackground = true };
                 thread.Start();
