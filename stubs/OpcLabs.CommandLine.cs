@@ -84,7 +84,7 @@ namespace OpcLabs.CommandLine.Commands
                 }
                 while (Console.In.ReadLine() is { } line && line.Trim() != "exit")
                 {
-                    var lineArgs = Regex.Matches(line, @"""([^""]*)""|(\S+)").Select(match => match.Groups[1].Success ? match.Groups[1].Value : match.Value);
+                    var lineArgs = Regex.Matches(line, @"""([^""]*)""|\S+").Select(match => match.Groups[1].Success ? match.Groups[1].Value : match.Value);
                     application.Main(this, lineArgs.ToArray());
                 }
                 return 0;
