@@ -8,20 +8,16 @@ namespace UADemoPublisher.Tests;
 
 public class WriterErrorTests
 {
-    /// <summary>Reads the real time at the start of publishing, then an hour earlier.</summary>
-    private sealed class BackwardClock : ISystemClock
-    {
-        private int _readings;
-
-        public DateTimeOffset UtcNow => DateTimeOffset.UtcNow.AddHours(Interlocked.Increment(ref _readings) == 1 ? 0 : -1);
-    }
-
     [Fact]
     public void FailingWriterIsReportedWhileTheOthersPublish()
     {
         var output = new StringWriter();
         Console.SetOut(output);
-        var publisherEngine = new PublisherEngine(new ServiceContainer(), new BackwardClock()) { PubSubConfiguration = ProgramRun.Configure() };
+        var pubSubConfiguration = ProgramRun.Configure();
+        foreach (var writer in pubSubConfiguration.Data.Connections.SelectMany(connection => connection.WriterGroups)
+            .SelectMany(group => group.DataSetWriters).Where(writer => writer.Name == "AllTypes-DynamicWriter"))
+            writer.DataSetName = "Unpublished";
+        var publisherEngine = new PublisherEngine(new ServiceContainer(), new SystemClock()) { PubSubConfiguration = pubSubConfiguration };
         var failures = new List<string>();
         publisherEngine.OperationFailed += (_, e) => { lock (failures) failures.Add(e.ConfigurationPath.ToString()); };
 
