@@ -259,7 +259,7 @@ internal sealed class PublisherEngine : UAEasyPubSubEngine
 
             new(new[] { "Alfa", "Bravo", "Charlie", "Delta", "Echo", "Foxtrot", "Golf", "Hotel", "India", "Juliett",
                 "Kilo", "Lima", "Mike", "November", "Oscar", "Papa", "Quebec", "Romeo", "Sierra", "Tango", "Uniform", "Victor", "Whiskey", "X-ray", "Yankee", "Zulu"
-                }[relativeSecond % 26], statusCode, sourceTimestamp, serverTimestamp),
+                }[(relativeSecond % 26 + 26) % 26], statusCode, sourceTimestamp, serverTimestamp),
             new(_byteString, statusCode, sourceTimestamp, serverTimestamp),
             new(_guid, statusCode, sourceTimestamp, serverTimestamp),
 
