@@ -70,8 +70,9 @@ internal sealed class RootCommand : CommonRootCommand
 
             // Publish until a line is read (the end of input doesn't stop it), or until Ctrl+C or SIGTERM.
             using var stop = new ManualResetEventSlim();
-            using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stop.Set(); });
-            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stop.Set(); });
+            Action<PosixSignalContext> stopOnSignal = context => { context.Cancel = true; stop.Set(); };
+            using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, stopOnSignal);
+            using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, stopOnSignal);
             Task.Factory.StartNew(() =>
             {
                 if (Console.In.ReadLine() is not null)
