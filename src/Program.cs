@@ -7,7 +7,6 @@ using OpcLabs.BaseLib.Extensions.Internal;
 using OpcLabs.BaseLib.OperationModel;
 using OpcLabs.BaseLib.Timing;
 using OpcLabs.CommandLine;
-using OpcLabs.CommandLine.Commands;
 using OpcLabs.EasyOpc.UA.PubSub.Engine;
 using OpcLabs.EasyOpc.UA.Sdk.PubSub.Configuration;
 using OpcLabs.EasyOpc.UA.PubSub;
@@ -74,12 +73,8 @@ class Program
         // Build command-line application, with recognized commands
         var rootCommand = new RootCommand(commandLineApplication, serviceContainer, 5);
 
-        // Compute "real" command-line arguments
-        var mainArgs = args;
-
         // Execute the command-line application
-        var result = commandLineApplication.Main((CommonRootCommand)rootCommand, mainArgs);
-        return result;
+        return commandLineApplication.Main(rootCommand, args);
     }
 }
 #endregion
