@@ -40,8 +40,7 @@ internal static class ConfigurationReader
         {
             if (!string.IsNullOrEmpty(publisherIdFormat))
             {
-                var publisherId = string.Format(CultureInfo.InvariantCulture, publisherIdFormat, rawPublisherId);
-                return publisherId;
+                return string.Format(CultureInfo.InvariantCulture, publisherIdFormat, rawPublisherId);
             }
             return rawPublisherId;
         }
@@ -612,7 +611,7 @@ internal static class ConfigurationReader
                     // MassTest field gets its own stable id. For example, i = 1 gives 0x331DA231
                     // and i = 99 gives 0x951DA231. With indexes 0..99 the sum stays inside uint.
                     var offset = 0x321DA231U + (uint)(i << 24);
-                    var dataSetFieldId = new Guid((uint)offset, 0xAED4, 0x43EC, 0x93, 0x10, 0xF0, 0x48, 0x95, 0x2E, 0x86, 0xEA);
+                    var dataSetFieldId = new Guid(offset, 0xAED4, 0x43EC, 0x93, 0x10, 0xF0, 0x48, 0x95, 0x2E, 0x86, 0xEA);
                     return CreateFieldMetaData(dataSetFieldId, FormattableString.Invariant($"Mass_{i}"), BuiltInType.UInt32);
                 })
             ),
@@ -850,8 +849,7 @@ internal static class ConfigurationReader
     /// </summary>
     private static string MakePubSubConnectionName(string connectionNameTemplate, int partIndex)
     {
-        string connectionName;
-        connectionName = connectionNameTemplate;
+        var connectionName = connectionNameTemplate;
         if (partIndex >= 1) connectionName += (partIndex + 1).ToString(CultureInfo.InvariantCulture);
         return connectionName;
     }
