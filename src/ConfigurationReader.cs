@@ -294,7 +294,7 @@ internal static class ConfigurationReader
 
         // One transport settings object is wrapped for every writer in the group. For non-broker
         // transports it is null, and each writer gets an ExtensionObject wrapping null.
-        groupDataType.DataSetWriters.ForAll(type => type.TransportSettings = new ExtensionObject(transportSettings));
+        groupDataType.DataSetWriters.ForAll(writerDataType => writerDataType.TransportSettings = new ExtensionObject(transportSettings));
 
         // PubSubConnection for this kind of configuration
 
@@ -426,7 +426,7 @@ internal static class ConfigurationReader
             };
         }
 
-        groupDataType.DataSetWriters.ForAll(type => type.TransportSettings = new ExtensionObject(transportSettings));
+        groupDataType.DataSetWriters.ForAll(writerDataType => writerDataType.TransportSettings = new ExtensionObject(transportSettings));
 
         // PubSubConnection for this kind of configuration
 
@@ -571,7 +571,7 @@ internal static class ConfigurationReader
             };
         }
 
-        groupDataType.DataSetWriters.ForAll(type => type.TransportSettings = new ExtensionObject(transportSettings));
+        groupDataType.DataSetWriters.ForAll(writerDataType => writerDataType.TransportSettings = new ExtensionObject(transportSettings));
 
         // PubSubConnection for this kind of configuration
 
@@ -644,8 +644,8 @@ internal static class ConfigurationReader
         // The promoted variant is built from the same method, so field ids match the plain Simple
         // set.
         var simplePromotedDataSetMetaData = CreateSimpleDataSetMetaData(promoted: true);
-        var alltypesDataSetMetaData = CreateAllTypesDataSetMetaData();
-        var masstestDataSetMetaData = CreateMassTestDataSetMetaData();
+        var allTypesDataSetMetaData = CreateAllTypesDataSetMetaData();
+        var massTestDataSetMetaData = CreateMassTestDataSetMetaData();
         var allTypesDynamicDataSetMetaData = CreateAllTypesDynamicDataSetMetaData();
 
         return new PublishedDataSetDataTypeCollection
@@ -662,13 +662,13 @@ internal static class ConfigurationReader
             },
             new()
             {
-                DataSetMetaData = alltypesDataSetMetaData,
-                Name = alltypesDataSetMetaData.Name,
+                DataSetMetaData = allTypesDataSetMetaData,
+                Name = allTypesDataSetMetaData.Name,
             },
             new()
             {
-                DataSetMetaData = masstestDataSetMetaData,
-                Name = masstestDataSetMetaData.Name,
+                DataSetMetaData = massTestDataSetMetaData,
+                Name = massTestDataSetMetaData.Name,
             },
             new()
             {
