@@ -36,7 +36,7 @@ namespace UADemoPublisher.OperationModel
             {
                 // Levels run from root to leaf in this order. Each is null when its object is
                 // unset.
-                var stringArray = new[]
+                var levelNames = new[]
                 {
                     "PublishSubscribe",
                     this.PubSubConnection?.Data.Name,
@@ -48,8 +48,8 @@ namespace UADemoPublisher.OperationModel
                 // "PublishSubscribe", then the connection name. A null between set levels stays in
                 // the path. If all three are null, lastIndex is 1 and the path is just
                 // "PublishSubscribe".
-                var lastIndex = stringArray.LastIndexOf(s => s != null) + 1;
-                return new BrowsePath(stringArray.Take(lastIndex));
+                var lastIndex = levelNames.LastIndexOf(s => s != null) + 1;
+                return new BrowsePath(levelNames.Take(lastIndex));
             }
         }
 
